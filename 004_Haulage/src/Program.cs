@@ -151,7 +151,7 @@ namespace Haulage
                             JsonValueKind.Number => jsonElement.GetDouble(),
                             JsonValueKind.True => true,
                             JsonValueKind.False => false,
-                            _ => jsonElement.ToString()
+                            _ => jsonElement.GetRawText()
                         }
                         : kvp.Value ?? string.Empty;
 

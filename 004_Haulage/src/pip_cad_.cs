@@ -331,8 +331,8 @@ namespace Haulage
         }
 
         /// <summary>
-        /// The X/Y walls sit at ±CourtSize/2, but the Z wall is at +CourtSize/2, the court
-        /// midpoint, and there is no wall at low Z.
+        /// The X/Y walls sit at ±CourtSize/2 and the Z wall at CourtSize, behind the player's
+        /// paddle; there is no wall at low Z.
         /// </summary>
         private void HandleBoundaryCollisions()
         {
@@ -369,9 +369,9 @@ namespace Haulage
             }
 
             // Back wall
-            if (ball.Position.Z >= halfSize - r)
+            if (ball.Position.Z >= _gameState.CourtSize - r)
             {
-                ball.Position.Z = halfSize - r;
+                ball.Position.Z = _gameState.CourtSize - r;
                 ball.Velocity.Z = -Math.Abs(ball.Velocity.Z);
                 _gameState.LastEvent = EncodedStringTable.GetCachedString54();
             }
@@ -515,13 +515,13 @@ namespace Haulage
             var ball = _gameState.Ball;
 
             // Score if ball goes behind paddle
-            if (ball.Position.Z < _gameState.ComputerPaddle.Position.Z - 5)
+            if (ball.Position.Z > _gameState.PlayerPaddle.Position.Z + 5)
             {
                 _gameState.ComputerScore++;
                 _gameState.LastEvent = $"{EncodedStringTable.GetCachedString58()}{_gameState.ComputerScore}{EncodedStringTable.GetCachedString59()}{_gameState.PlayerScore}{EncodedStringTable.GetCachedString60()}";
                 ResetBall();
             }
-            else if (ball.Position.Z > _gameState.PlayerPaddle.Position.Z + 5)
+            else if (ball.Position.Z < _gameState.ComputerPaddle.Position.Z - 5)
             {
                 _gameState.PlayerScore++;
                 _gameState.LastEvent = $"{EncodedStringTable.GetCachedString61()}{_gameState.PlayerScore}{EncodedStringTable.GetCachedString59()}{_gameState.ComputerScore}{EncodedStringTable.GetCachedString60()}";
