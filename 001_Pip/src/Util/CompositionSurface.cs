@@ -34,10 +34,28 @@ internal sealed class CompositionSurface : IDisposable
         try { Marshal.ReleaseComObject(RootVisual); } catch { }
         // Children are released before parents, visual then target then device, and each field is
         // zeroed so a second Dispose releases nothing twice.
-        if (_visual  != nint.Zero) { Marshal.Release(_visual);  _visual  = nint.Zero; }
-        if (_target  != nint.Zero) { Marshal.Release(_target);  _target  = nint.Zero; }
-        if (_device  != nint.Zero) { Marshal.Release(_device);  _device  = nint.Zero; }
+        if (_visual  != IntPtr.Zero) { Marshal.Release(_visual);  _visual  = IntPtr.Zero; }
+        if (_target  != IntPtr.Zero) { Marshal.Release(_target);  _target  = IntPtr.Zero; }
+        if (_device  != IntPtr.Zero) { Marshal.Release(_device);  _device  = IntPtr.Zero; }
     }
+
+    /// <summary>
+    /// Binds a DirectComposition desktop device to the window: a target for it and a root visual set on the target.
+    /// </summary>
+    public static unsafe CompositionSurface fs(IntPtr hwnd)
+    {
+        ThrowIfFailed(CreateDevice(0, IidDesktopDevice, out var device), "DCompositionCreateDevice2");
+        var methods = *(nint**)device;
+        // IDCompositionDesktopDevice::CreateTargetForHwnd (slot 24), IDCompositionDevice2::CreateVisual (slot 6)
+        ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, nint, int, out nint, int>)methods[24])(device, hwnd, 1, out var target), "CreateTargetForHwnd");
+        ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, out nint, int>)methods[6])(device, out var visual), "CreateVisual");
+        // IDCompositionTarget::SetRoot (slot 3)
+        ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, nint, int>)(*(nint**)target)[3])(target, visual), "SetRoot");
+        return new CompositionSurface(device, target, visual);
+    }
+
+    /// <summary>Commits the changes made to the visual tree (IDCompositionDevice2::Commit, slot 3).</summary>
+    public unsafe void fs() => ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, int>)(*(nint**)_device)[3])(_device), "Commit");
 
     static void ThrowIfFailed(int hr, string operation)
     {

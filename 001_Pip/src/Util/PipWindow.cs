@@ -42,7 +42,7 @@ namespace Pip.Util {
 
         public PipWindow(string f, IWin32Window o, PipServer s) {
             _folder = f; _owner = o; _server = s;
-            _scale = DeviceDpi / 96f;
+            _scale = this.Dpi() / 96f;
             Text = V();
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;

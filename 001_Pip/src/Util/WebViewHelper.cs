@@ -49,7 +49,7 @@ internal static class WebViewHelper
             _loaderSet = true;
 
             // Every architecture other than Arm64 falls back to the x64 native loader folder.
-            var arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "win-x64";
+            var arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
             try { CoreWebView2Environment.SetLoaderDllFolderPath(Path.Combine(baseFolder, "runtimes", arch, "native")); }
             catch (Exception ex) { Logger.AppendLog("WebView2 loader path not set: " + ex.Message); }
 

@@ -177,7 +177,7 @@ internal sealed class PipServer
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(Base, "api/upload"));
         request.Content = new ByteArrayContent(bytes);
         request.Content.Headers.ContentType =
-            new(contentType.StartsWith("/", StringComparison.Ordinal)
+            new(contentType.Contains("/", StringComparison.Ordinal)
                 ? contentType
                 : "application/json");
         // The header value is escaped so that non-ASCII or reserved characters in the file name
@@ -237,7 +237,18 @@ internal sealed class PipServer
         }
         catch (HttpRequestException ex)
         {
-            throw Unreachable(ex);
+            // Nothing answered: the one shared start brings the server up, then a fresh copy of the request
+            // is sent once.
+            if (await StartAndWaitAsync() is { } whyNot)
+                throw new PipException(whyNot, ex);
+            try
+            {
+                return await Http.SendAsync(Copy(request), option, cancel);
+            }
+            catch (HttpRequestException again)
+            {
+                throw Unreachable(again);
+            }
         }
     }
 
