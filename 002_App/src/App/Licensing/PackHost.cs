@@ -42,7 +42,7 @@ internal sealed class PackHost : IDisposable
 
     public PackHost(Func<object> application, Action<string> log) => (_application, _log) = (application, log);
 
-    public static string PelmezoVersion => PipLauncher.BuildPelmezoVersion;
+    public static string PelmezoVersion => Pelmezo.Addin.PipLauncher.BuildPelmezoVersion;
 
     public static string Folder => Path.Combine(PacksRoot, PelmezoVersion);
 

@@ -70,7 +70,7 @@ internal sealed class ValidationRunner
     /// <summary>
     /// Searches every open form for the first MainControl tied to this application.
     /// </summary>
-    private MainControl? FindMainControl()
+    internal MainControl? FindMainControl()
     {
         var seen = new HashSet<System.Windows.Forms.Control>();
         foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms)

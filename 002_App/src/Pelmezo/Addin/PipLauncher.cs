@@ -68,12 +68,12 @@ internal static class PipLauncher {
     set { try { Directory.CreateDirectory(Path.GetDirectoryName(PreferenceFile)!); File.WriteAllText(PreferenceFile, value ? "1" : "0"); } catch { } }
   }
 
-  public static bool IsShown => _pip != null && Call("IsOpen", _pip) is true;
+  public static bool IsShown => _pip != null && Call("IsVisible", _pip) is true;
 
   public static string Show(System.Windows.Forms.IWin32Window? owner) {
     // Only one window is kept; a second Show brings the existing one to the front.
     if (_pip != null) {
-      Call("BringToFront", _pip);
+      Call("Reveal", _pip);
       return StringTable.GetText252();
     }
     var here = typeof(PipLauncher).Assembly;
@@ -85,7 +85,7 @@ internal static class PipLauncher {
     var pdll = Path.Combine(dir, "PIP." + pipJobs + ".dll");
     if (!File.Exists(pdll)) throw new FileNotFoundException("The WPF window " + Path.GetFileName(pdll) + " is missing", pdll);
     // The view type is resolved once and cached; a missing type throws because of the true flag.
-    _view ??= System.Reflection.Assembly.LoadFrom(pdll).GetType("PIP.View", true)!;
+    _view ??= System.Reflection.Assembly.LoadFrom(pdll).GetType("Pip.View.PipView", true)!;
     _view.GetProperty("About")?.SetValue(null, (Func<string>)AboutJson);
     _view.GetProperty("StartServer")?.SetValue(null, StartServer);
     // The view's Show must return an IDisposable; the null-forgiving owner is passed on as it is.

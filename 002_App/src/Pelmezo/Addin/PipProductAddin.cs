@@ -116,6 +116,13 @@ namespace Pelmezo.Addin
             // load set up.
             _pro = new PackHost(() => _addin.Application, _addin.Log);
             _pro.StartTimer();
+
+            // The window opens at load unless the saved choice says it was hidden.
+            if (PipLauncher.ShowOnLoad)
+            {
+                try { _addin.Log(PipLauncher.Show(owner)); }
+                catch (Exception ex) { _addin.Log(StringTable.GetText104() + ex.Message); }
+            }
         }
 
         /// <summary>
