@@ -464,7 +464,8 @@ internal sealed class Setup
         // The licence goes beside the install.
         File.WriteAllText(Path.Combine(Root, "LICENSE.txt"), LicenceText(), new UTF8Encoding(false));
 
-        string? self = Environment.ProcessPath;
+        // The setup program is the entry assembly, not the process: under Mono the process is the runtime.
+        string? self = Assembly.GetEntryAssembly()?.Location;
         string setupExe = Path.Combine(Root, SetupExeName);
         // When setup runs from inside the install folder it can't copy itself over itself, so the
         // copy is skipped.
@@ -710,10 +711,11 @@ internal sealed class Setup
 
     private static bool IsInside(string path, string folder)
     {
-        // Both sides get exactly one trailing backslash, so "C:\Pip" matches "C:\Pip\addin" and
+        // Both sides get exactly one trailing separator, so "C:\Pip" matches "C:\Pip\addin" and
         // "C:\Pip" itself but never "C:\Pip2".
-        string f = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
-        return (Path.GetFullPath(path).TrimEnd('\\') + "\\").StartsWith(f, StringComparison.OrdinalIgnoreCase);
+        char d = Path.DirectorySeparatorChar;
+        string f = Path.GetFullPath(folder).TrimEnd(d) + d;
+        return (Path.GetFullPath(path).TrimEnd(d) + d).StartsWith(f, StringComparison.OrdinalIgnoreCase);
     }
 
     private static void CopyTree(string from, string to)

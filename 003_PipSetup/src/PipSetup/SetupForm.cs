@@ -44,7 +44,7 @@ internal sealed class SetupForm : Form
         _pretend = new HashSet<string>(pretendMissing ?? [], StringComparer.OrdinalIgnoreCase);
         _background = background;
         _payload = Setup.OpenPayload();
-        float deviceScale = DeviceDpi / 96f;
+        float deviceScale = this.Dpi() / 96f;
         _scale = testScale ?? deviceScale;
         // Fonts follow the system DPI by themselves, so Pt only multiplies by the part of a test
         // scale beyond the device scale; a test scale of 1.5 on a 144 DPI screen gives 1.0,
