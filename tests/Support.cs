@@ -60,10 +60,10 @@ sealed class PipeClient : IDisposable
     readonly StreamReader _reader;
     readonly StreamWriter _writer;
 
-    public PipeClient(string name)
+    public PipeClient(string name, int timeoutMs = 30000)
     {
         _pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut);
-        _pipe.Connect(30000);
+        _pipe.Connect(timeoutMs);
         _reader = new StreamReader(_pipe);
         _writer = new StreamWriter(_pipe) { AutoFlush = true };
     }
@@ -144,9 +144,9 @@ sealed class UiThread : IDisposable
         Main = main!;
     }
 
-    public T Do<T>(Func<T> work) => (T)Main.Invoke(work);
+    public T Do<T>(Func<T> work) => Main.Do(work);
 
-    public void Do(Action work) => Main.Invoke(work);
+    public void Do(Action work) => Main.Do(() => { work(); return true; });
 
     /// <summary>Runs the work while answering the message box it shows; the box's text.</summary>
     public string Answering(Action work, string button)
@@ -191,10 +191,18 @@ sealed class UiThread : IDisposable
 static class Private
 {
     /// <summary>Runs the work on the control's UI thread.</summary>
-    public static T Do<T>(this Control control, Func<T> work) => (T)control.Invoke(work);
+    public static T Do<T>(this Control control, Func<T> work)
+    {
+        try { return (T)control.Invoke(work); }
+        catch (TargetInvocationException e) { throw e.InnerException!; }
+    }
 
-    public static object? Get(object target, string name) =>
-        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
+    public static object? Get(object target, string name)
+    {
+        for (var type = target.GetType(); ; type = type.BaseType!)
+            if (type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) is { } field)
+                return field.GetValue(target);
+    }
 
     public static object? Call(Type type, string name, object? target, params object?[] args)
     {

@@ -65,14 +65,15 @@ namespace Pelmezo.Graphics
         {
             var shown = Layers.Where(l => l.Visible && l.IsLoaded).SelectMany(l => l.Entities).Where(f => f.Visible && !f.Deleted).ToList();
             var view = _view ?? Box.Around(shown.Select(f => f.BoundingBox)) ?? new Box(new Point(0, 0, 0), new Point(1, 1, 1));
-            double scale = Math.Min(width / Math.Max(view.DX, 1e-9), height / Math.Max(view.DY, 1e-9));
+            // The pen is 3 pixels wide, so boxes on the view's edge keep their outer line.
+            double scale = Math.Min((width - 3) / Math.Max(view.DX, 1e-9), (height - 3) / Math.Max(view.DY, 1e-9));
             var bitmap = new Bitmap(width, height);
             using var g = System.Drawing.Graphics.FromImage(bitmap);
             g.Clear(background);
             foreach (var f in shown)
             {
                 var b = f.BoundingBox;
-                float x = (float)((b.Min.x - view.Min.x) * scale), y = (float)((view.Max.y - b.Max.y) * scale);
+                float x = (float)((b.Min.x - view.Min.x) * scale) + 1, y = (float)((view.Max.y - b.Max.y) * scale) + 1;
                 using var pen = new Pen(System.Drawing.Color.FromArgb(f.PenColor.R, f.PenColor.G, f.PenColor.B), 3);
                 g.DrawRectangle(pen, x, y, Math.Max((float)(b.DX * scale), 1), Math.Max((float)(b.DY * scale), 1));
             }

@@ -109,7 +109,7 @@ namespace Pelmezo.Addin
                     return view.ZoomToExtents(Point(p.Need("min")), Point(p.Need("max")), p.Number("margin", 0.1));
                 case "save_screenshot":
                     return view.SaveScreenshot(p.Text("path", null)!, (int)p.Number("width", 0), (int)p.Number("height", 0),
-                        ColorTranslator.FromHtml(p.Text("background", "White")!), p.Text("mode", "auto")!);
+                        ColorTranslator.FromHtml(p.Text("background", "Black")!), p.Text("mode", "auto")!);
                 case "move_layers": return layers.MoveLayers(p.Text("parent", "")!, p.Texts("names"), p.Flag("verify", false));
                 case "set_layers_visible":
                     return layers.SetLayersVisible(p.Texts("names"), p.Flag("on", true), p.Flag("load", false), p.Flag("with_children", false));
