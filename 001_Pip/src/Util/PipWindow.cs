@@ -239,7 +239,7 @@ namespace Pip.Util {
             try {
                 // Any missing file, short split or bad number falls to the catch and to the
                 // default corner.
-                var parts = File.ReadAllText(LocationFile).Split(',');
+                var parts = File.ReadAllText(LocationFile).Split(W());
                 return ClampToScreen(new(int.Parse(parts[0]), int.Parse(parts[1])));
             } catch { return PlacedCorner(); }
         }
