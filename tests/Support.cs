@@ -100,19 +100,27 @@ sealed class UiThread : IDisposable
 
     /// <summary>
     /// The one thread that runs WinForms in the test run, one piece of work after another: Mono binds WinForms'
-    /// synchronization context to the first thread that uses it. It starts without the test framework's
-    /// synchronization context, which would otherwise flow into it and keep WinForms from installing its own.
+    /// synchronization context to the first thread that uses it. It starts with that context rather than the
+    /// test framework's, which would otherwise flow into it.
     /// </summary>
     static UiThread()
     {
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            // Mono's WinForms posts through one control, made on the thread that first asks for its context.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            ready.Set();
             foreach (var work in Work.GetConsumingEnumerable()) work();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        ready.Wait();
     }
+
+    /// <summary>Makes the UI thread before any test can touch WinForms from another thread.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Prepare() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(UiThread).TypeHandle);
 
     /// <summary>Runs the work, which may run a message loop of its own, on the UI thread once the work before it ends.</summary>
     public static Task<T> Run<T>(Func<T> work)
@@ -162,14 +170,18 @@ sealed class UiThread : IDisposable
     {
         for (var waited = 0; waited < 30000; waited += 100)
         {
-            var box = OpenForms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+            var box = OpenForms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible && !f.IsDisposed);
             if (box != null)
-                return (string)box.Invoke(new Func<string>(() =>
+            {
+                var text = box.Do(() =>
                 {
-                    var text = box.Text + "\n" + box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box);
                     box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
-                    return text;
-                }));
+                    return box.Text + "\n" + box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box);
+                });
+                // The box is gone before the next one is looked for, so it is never answered twice.
+                while (OpenForms().Contains(box) && !box.IsDisposed) Thread.Sleep(20);
+                return text;
+            }
             Thread.Sleep(100);
         }
         throw new TimeoutException("no message box");
