@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -19,7 +20,8 @@ public sealed class SetupTests : IDisposable
     public SetupTests()
     {
         Directory.CreateDirectory(Pelmezo);
-        File.Copy(Path.Combine(Paths.Bin, "Pelmezo.CAD.exe"), Path.Combine(Pelmezo, "Pelmezo.CAD.exe"));
+        foreach (var file in new[] { "Pelmezo.CAD.exe", "Pelmezo.Graphics.Common.dll" })
+            File.Copy(Path.Combine(Paths.Bin, file), Path.Combine(Pelmezo, file));
     }
 
     string Root => Path.Combine(_dir, "Pip");
@@ -52,6 +54,21 @@ public sealed class SetupTests : IDisposable
             Assert.True(File.Exists(Path.Combine(Root, file)), file);
         Assert.Contains("\"port\": 5180", File.ReadAllText(Path.Combine(Root, "pip-install.json")));
         Assert.Equal(File.ReadAllBytes(Exe), File.ReadAllBytes(Path.Combine(Root, "Pip-Setup.exe")));
+    }
+
+    [Fact]
+    public void The_host_loads_the_addin_from_where_the_installer_registered_it()
+    {
+        var home = new Dictionary<string, string> { ["HOME"] = Path.Combine(_dir, "home"), ["PIP_DRAWING_PIPE"] = _regroot };
+        Assert.Equal(0, Programs.Run(Exe, ["/quiet", "/root", Root, "/regroot", "SOFTWARE", "/pelmezo", Pelmezo], home).Code);
+        using var host = Programs.Start(Path.Combine(Pelmezo, "Pelmezo.CAD.exe"), [], home);
+        try
+        {
+            using var client = new PipeClient(_regroot);
+            var shot = client.Data("save_screenshot").GetProperty("path").GetString();
+            Assert.StartsWith(Path.Combine(Root, "addin", "2024.1"), shot);
+        }
+        finally { host.Kill(); }
     }
 
     [Fact]

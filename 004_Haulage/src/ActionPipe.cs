@@ -17,6 +17,7 @@ namespace Haulage
         private readonly string _name;
         private readonly Func<ActionRequest, object?> _handle;
         private readonly Action<string>? _log;
+        private readonly object _gate = new();
         private volatile bool _stopped;
         private NamedPipeServerStream? _current;
 
@@ -34,9 +35,14 @@ namespace Haulage
             // The next instance is opened before the last one closes, so a client that connects in
             // between is queued for it instead of being dropped with the old one.
             var next = Open();
-            while (!_stopped)
+            while (true)
             {
-                using var pipe = _current = next;
+                using var pipe = next;
+                lock (_gate)
+                {
+                    if (_stopped) break;
+                    _current = pipe;
+                }
                 try { pipe.WaitForConnection(); }
                 catch (Exception) when (_stopped) { break; }
                 try
@@ -47,7 +53,7 @@ namespace Haulage
                         writer.WriteLine(Answer(line));
                 }
                 catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-                if (!KeepConnected || _stopped) break;
+                if (!KeepConnected) break;
                 next = Open();
             }
         }
@@ -77,8 +83,11 @@ namespace Haulage
 
         public void Dispose()
         {
-            _stopped = true;
-            _current?.Dispose();
+            lock (_gate)
+            {
+                _stopped = true;
+                _current?.Dispose();
+            }
         }
     }
 
