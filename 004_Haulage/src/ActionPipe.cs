@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 
 namespace Haulage
@@ -74,7 +73,6 @@ namespace Haulage
             }
             catch (Exception e)
             {
-                while (e is TargetInvocationException { InnerException: { } inner }) e = inner;
                 answer = JsonSerializer.Serialize(ActionResponse.CreateFailure(request?.Id ?? "", e.Message));
             }
             _log?.Invoke("< " + answer);
