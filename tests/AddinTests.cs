@@ -62,7 +62,7 @@ public sealed class AddinTests : IDisposable
     {
         Load();
         var log = Logged();
-        Assert.Contains("GetText267" + PelmezoProductAddin.PluginVersionLabel + "GetText268", log);
+        Assert.Contains("GetText2671.0.0 for Pelmezo 2024.1GetText268", log);
         Assert.DoesNotContain("GetText269", log);
         Assert.Contains("GetText295", log);
         Assert.Contains("bridge endpoint on pipe " + Environment.GetEnvironmentVariable("PIP_DRAWING_PIPE"), log);

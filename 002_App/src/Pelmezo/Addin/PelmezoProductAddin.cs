@@ -29,9 +29,10 @@ namespace Pelmezo.Addin
 
         public Pelmezo.Graphics.Application Application { get; set; } = null!;
 
-        public static string PluginVersionLabel => PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic;
+        /// <summary>The add-in's version and the Pelmezo version it was built for.</summary>
+        public static string PluginVersionLabel => $"{PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic} for Pelmezo {PipLauncher.BuildPelmezoVersion}";
 
-        public string ProductVersion => PluginVersionLabel;
+        public string ProductVersion => PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic;
 
         public bool IsBridgeConnected => _pipe?.IsConnected == true;
 
