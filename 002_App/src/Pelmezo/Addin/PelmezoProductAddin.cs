@@ -29,10 +29,12 @@ namespace Pelmezo.Addin
 
         public Pelmezo.Graphics.Application Application { get; set; } = null!;
 
-        /// <summary>The add-in's version and the Pelmezo version it was built for.</summary>
-        public static string PluginVersionLabel => $"{PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic} for Pelmezo {PipLauncher.BuildPelmezoVersion}";
+        private static string Version => PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic;
 
-        public string ProductVersion => PipLauncher.VersionOf(typeof(PelmezoProductAddin).Assembly).Semantic;
+        /// <summary>The add-in's version and the Pelmezo version it was built for.</summary>
+        public static string PluginVersionLabel => $"{Version} for Pelmezo {PipLauncher.BuildPelmezoVersion}";
+
+        public string ProductVersion => Version;
 
         public bool IsBridgeConnected => _pipe?.IsConnected == true;
 
