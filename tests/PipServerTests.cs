@@ -77,7 +77,7 @@ public sealed class PipServerTests : IDisposable
         Listen();
         var events = new System.Collections.Generic.List<string>();
         await PipServer.FromSettings().AskAsync("c1", "hello", ["/files/a.png"], false, (name, data) => events.Add(name + "=" + data), default);
-        Assert.Equal(["status={\"mood\":\"happy\"}", "message=part onepart two", "done={}"], events);
+        Assert.Equal(["status={\"mood\":\"happy\"}", "message=part one\n part two", "done={}"], events);
         Assert.StartsWith("POST /api/conversations/c1/message application/json; charset=utf-8  {\"conversationId\":\"c1\",\"text\":\"hello\",\"files\":[\"/files/a.png\"],\"voice\":false", _seen.Single());
     }
 

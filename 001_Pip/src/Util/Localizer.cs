@@ -31,7 +31,8 @@ internal static class Localizer
 			// matches.
 			if (text != null)
 			{
-				ApplyDocument(dictionary, JsonDocument.Parse(File.ReadAllText(text)).RootElement);
+				using JsonDocument bundled = JsonDocument.Parse(File.ReadAllText(text));
+				ApplyDocument(dictionary, bundled.RootElement);
 			}
 			else if (File.Exists(KeptFile))
 			{
@@ -56,6 +57,7 @@ internal static class Localizer
 		try
 		{
 			// Write errors are ignored; the next load then falls back to English.
+			Directory.CreateDirectory(Logger.Folder);
 			File.WriteAllText(KeptFile, JsonSerializer.Serialize(new SavedCulture<string, JsonElement>(culture, strings)));
 		}
 		catch

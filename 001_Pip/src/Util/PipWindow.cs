@@ -234,6 +234,9 @@ namespace Pip.Util {
             Clicked?.Invoke(this, EventArgs.Empty);
         }
 
+        /// Capture taken away mid-press (a menu, another window) ends the press, as no left release will come.
+        protected override void OnMouseCaptureChanged(EventArgs e) { base.OnMouseCaptureChanged(e); if (!Capture) _down = false; }
+
         static string LocationFile => Path.Combine(Logger.Folder, bg());
         Point LoadLocation() {
             try {

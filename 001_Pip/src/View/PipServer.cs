@@ -109,11 +109,12 @@ internal sealed class PipServer
                 continue;
             }
 
-            // Other SSE fields, such as id:, retry: and ":" comment lines, are ignored.
+            // Other SSE fields, such as id:, retry: and ":" comment lines, are ignored. The data
+            // lines of one event are joined with newlines, each less the one space after its colon.
             if (line.StartsWith("event:", StringComparison.Ordinal))
                 eventName = line[6..].Trim();
             else if (line.StartsWith("data:", StringComparison.Ordinal))
-                data.Append(line[5..].Trim());
+                (data.Length > 0 ? data.Append('\n') : data).Append(line.StartsWith("data: ", StringComparison.Ordinal) ? line[6..] : line[5..]);
         }
 
         // If the stream closes without a final blank line, the pending event is still delivered.
