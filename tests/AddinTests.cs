@@ -178,7 +178,7 @@ public sealed class AddinTests : IDisposable
 public class AddinRuleTests
 {
     [Fact]
-    public void The_pack_check_declines_what_the_owners_key_did_not_sign_and_does_not_try_it_again()
+    public void The_pack_check_waits_for_the_signature_and_declines_what_the_owners_key_did_not_sign_without_trying_it_again()
     {
         using var packs = new Packs();
         var logged = new List<string>();
@@ -191,21 +191,20 @@ public class AddinRuleTests
         File.WriteAllText(packs.Manifest, "{\"GetText343\":\"2024.1\"}");
         Check();
         Assert.Equal("GetText490GetText339", host.Status);
+        Check();
+        Assert.Single(logged);
         File.WriteAllText(packs.Manifest + "GetText338", Convert.ToBase64String(new byte[256]));
         Check();
-        Assert.Equal("GetText490GetText339", host.Status);
-        Assert.Single(logged);
+        Assert.StartsWith("GetText335No supported key formats were found.", host.Status);
+        Assert.False(host.IsOn);
 
         File.WriteAllText(packs.Manifest, "{\"GetText343\":\"2024.1\",\"changed\":1}");
         File.WriteAllText(packs.Manifest + "GetText338", "not base64!");
         Check();
         Assert.Equal("GetText490GetText340", host.Status);
-
-        File.WriteAllText(packs.Manifest, "{\"GetText343\":\"2024.1\",\"changed\":2}");
         File.WriteAllText(packs.Manifest + "GetText338", Convert.ToBase64String(new byte[256]));
         Check();
-        Assert.StartsWith("GetText335No supported key formats were found.", host.Status);
-        Assert.False(host.IsOn);
+        Assert.Equal("GetText490GetText340", host.Status);
 
         File.Delete(packs.Manifest);
         Check();

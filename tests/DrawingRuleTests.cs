@@ -88,7 +88,7 @@ public class DrawingRuleTests
         var solids = new Solids { new ActivityType { Description = "Stope", DefaultRate = "t$/ore_EX" } };
         var remap = SettingsRemapper.Create(settings, Json(new { rate_units = new { ORE = "rock", waste = "" }, fields = new { MAT = "Material", SG = "Density" } }));
 
-        Assert.Equal(("a$/b_EX", "", " t$/rock_EX"), (remap.RemapRate("a$/b_EX"), remap.RemapRate(null), remap.RemapRate(" t$/ Ore _EX")));
+        Assert.Equal(("a$/b_EX", "", " t$/rock_EX2"), (remap.RemapRate("a$/b_EX"), remap.RemapRate(null), remap.RemapRate(" t$/ Ore _EX2")));
         remap.RemapInterrogationAndTasks();
         remap.RemapSolids(solids);
         Assert.Equal(("Material", "Density", "t$/rock_EX", "h$/rock_EX", "Density"),

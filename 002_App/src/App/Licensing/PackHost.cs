@@ -157,7 +157,8 @@ internal sealed class PackHost : IDisposable
             return;
 
         var sig = json + StringTable.GetText338();
-        if (!File.Exists(sig)) { Reject(StringTable.GetText339()); return; }
+        // A signature not there yet may still be on its way, like a missing file below.
+        if (!File.Exists(sig)) { Reject(StringTable.GetText339(), transient: true); return; }
 
         byte[] signature;
         try { signature = Convert.FromBase64String(File.ReadAllText(sig).Trim()); }

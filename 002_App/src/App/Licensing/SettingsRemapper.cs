@@ -34,10 +34,10 @@ internal sealed class SettingsRemapper : IDisposable
         var m = RateRx.Match(rate);
         if (!m.Success) return rate;
         // Only the middle token is looked up, trimmed and case-insensitively; prefix up to "$/"
-        // and the "_EX" suffix are kept. For "t$/ore_EX" with ore mapped to rock, the result is
-        // "t$/rock_EX".
+        // and everything from "_EX" on are kept. For "t$/ore_EX2" with ore mapped to rock, the
+        // result is "t$/rock_EX2".
         var unit = m.Groups[2].Value.Trim();
-        return RateUnits.TryGetValue(unit, out var to) ? $"{m.Groups[1].Value}{to}{m.Groups[3].Value}" : rate;
+        return RateUnits.TryGetValue(unit, out var to) ? $"{m.Groups[1].Value}{to}{m.Groups[3].Value}{m.Groups[4].Value}" : rate;
     }
 
     public string RemapField(string? name)

@@ -25,10 +25,10 @@ internal sealed class ValidationRunner
         var sch = appSched.Scheduler;
 
         // The remap runs before any check so every validation sees the swapped units and names; it
-        // is skipped when both maps are empty.
-        if (remap is not null && !remap.IsEmpty) remap.RemapInterrogationAndTasks();
+        // is skipped when both maps are empty. A remap that throws partway is undone all the same.
         try
         {
+            if (remap is not null && !remap.IsEmpty) remap.RemapInterrogationAndTasks();
             RunCheck(results, settings, "validate_data", () => settings.Validate_Data(_app));
             RunCheck(results, settings, "validate_attributes", () => settings.Validate_Attributes(_app, appSched, false, false));
             RunCheck(results, settings, "validate_field_builder", () => settings.Validate_FieldBuilder(_app, sch));

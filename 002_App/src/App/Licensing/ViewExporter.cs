@@ -681,6 +681,7 @@ internal class ViewExporter
                     if (highlightedTint.Figures.Count > 0)
                         highlightedBmp = CaptureView(bg, width, height, ref note);
                 }
+                catch { plainBmp.Dispose(); throw; }
                 finally
                 {
                     RestoreTint(highlightedTint);
@@ -718,7 +719,7 @@ internal class ViewExporter
             if (!string.IsNullOrWhiteSpace(path))
                 path = System.IO.Path.GetFullPath(path);
             else
-                path = System.IO.Path.Combine(DefaultScreenshotDir, "kit-" + DateTime.Now.ToString("HHmmss") + ".png");
+                path = System.IO.Path.Combine(DefaultScreenshotDir, "kit-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".png");
 
             // Creates the folder if it is missing, and does nothing if it already exists.
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
