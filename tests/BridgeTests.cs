@@ -134,15 +134,17 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public void Standalone_the_schedule_actions_answer_that_there_is_no_schedule()
+    public void Standalone_the_schedule_actions_answer_that_there_is_no_schedule_and_a_bare_log_name_lands_in_its_folder()
     {
         var pipe = "bridge-" + Guid.NewGuid().ToString("N");
-        using var bridge = Programs.Start(Path.Combine(Paths.Bin, "Haulage.exe"), [pipe]);
+        var folder = Paths.Temp();
+        using var bridge = Programs.Start(Path.Combine(Paths.Bin, "Haulage.exe"), [pipe, "bridge.log"], folder: folder);
         try
         {
             using var client = new PipeClient(pipe);
             Assert.StartsWith("LiveSchedulerBridge not initialized", client.Error("get_tasks"));
             Assert.Equal(2, client.Data("get_loads").GetArrayLength());
+            Assert.Contains(File.ReadAllLines(Path.Combine(folder, "bridge.log")), l => l.Contains("get_loads"));
         }
         finally { bridge.Kill(); }
     }

@@ -42,11 +42,11 @@ static class Programs
 
     public static void Chmod(string file) => Process.Start("chmod", "+x \"" + file + "\"")!.WaitForExit();
 
-    public static Process Start(string exe, IEnumerable<string> args, IDictionary<string, string>? env = null)
+    public static Process Start(string exe, IEnumerable<string> args, IDictionary<string, string>? env = null, string folder = "")
     {
         var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\"")))
         {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder,
         };
         foreach (var pair in env ?? new Dictionary<string, string>()) info.EnvironmentVariables[pair.Key] = pair.Value;
         return Process.Start(info)!;

@@ -27,9 +27,9 @@ namespace Haulage
                 try { Rotate(logPath); } catch { /* never let rotation affect the bridge */ }
                 try
                 {
-                    // The null-forgiving operator fails on a root path, and the catch below
-                    // swallows that, so the line is lost.
-                    Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
+                    // A bare file name is taken in the current folder. The null-forgiving operator
+                    // fails on a root path, and the catch below swallows that, so the line is lost.
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logPath))!);
                     using var stream = new FileStream(logPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
                     var bytes = Encoding.UTF8.GetBytes(message + Environment.NewLine);
                     stream.Write(bytes, 0, bytes.Length);
