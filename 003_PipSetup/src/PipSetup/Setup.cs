@@ -78,7 +78,8 @@ internal sealed class Setup
         ZipArchiveEntry? e = payload.GetEntry("setup.json");
         // A payload without a manifest, or without the field, reports "?" rather than failing.
         if (e is null) return "?";
-        using var doc = JsonDocument.Parse(e.Open());
+        using Stream entry = e.Open();
+        using var doc = JsonDocument.Parse(entry);
         return doc.RootElement.TryGetProperty("version", out JsonElement v) ? v.GetString() ?? "?" : "?";
     }
 
@@ -87,7 +88,8 @@ internal sealed class Setup
     {
         ZipArchiveEntry? e = payload.GetEntry("setup.json");
         if (e is null) return "?";
-        using var doc = JsonDocument.Parse(e.Open());
+        using Stream entry = e.Open();
+        using var doc = JsonDocument.Parse(entry);
         return doc.RootElement.TryGetProperty("server", out JsonElement v) ? v.GetString() ?? "?" : "?";
     }
 
@@ -771,6 +773,7 @@ internal sealed class Setup
                 }
             }
             catch { /* access denied or exited already */ }
+            finally { p.Dispose(); }
         }
     }
 
@@ -895,9 +898,9 @@ internal sealed class Setup
     {
         try
         {
-            if (string.IsNullOrWhiteSpace(pelmezoFolder) || !Directory.Exists(pelmezoFolder)) return;
-            // Surrounding quotes are trimmed, as InstallLocation values are sometimes quoted.
-            foreach (string sub in Directory.GetDirectories(pelmezoFolder.Trim().Trim('"')))
+            // Surrounding quotes are trimmed before the check, as InstallLocation values are sometimes quoted.
+            if (string.IsNullOrWhiteSpace(pelmezoFolder) || !Directory.Exists(pelmezoFolder = pelmezoFolder.Trim().Trim('"'))) return;
+            foreach (string sub in Directory.GetDirectories(pelmezoFolder))
                 AddExe(sub, exes);
         }
         catch { }

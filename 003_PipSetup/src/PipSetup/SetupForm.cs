@@ -69,7 +69,7 @@ internal sealed class SetupForm : Form
         _head.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         var logo = new PictureBox { Size = new Size(72, 72), SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 0, 8, 0) };
         // A missing logo resource leaves the picture box empty and is not treated as an error.
-        using (var png = typeof(SetupForm).Assembly.GetManifestResourceStream("pip.png")) if (png != null) logo.Image = Image.FromStream(png);
+        using (var png = typeof(SetupForm).Assembly.GetManifestResourceStream("pip.png")) if (png != null) using (var image = Image.FromStream(png)) logo.Image = new Bitmap(image);
         var titles = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         titles.Controls.Add(new Label { Text = Words.Title, AutoSize = true, Font = Pt(18, FontStyle.Bold), ForeColor = Ink, Margin = new Padding(0, 6, 0, 0) });
         titles.Controls.Add(new Label { Text = Words.Version(_payload != null ? Setup.PayloadVersion(_payload) : "?"), AutoSize = true, ForeColor = Muted });
@@ -256,7 +256,10 @@ internal sealed class SetupForm : Form
         bool codexReady = codex != null && codexSigned != false;
 
         _checks.SuspendLayout();
+        // The old rows go with their own bold fonts; the inherited font stays.
+        foreach (Control old in _checks.Controls.Cast<Control>().ToList()) { if (old.Font != _checks.Font) old.Font.Dispose(); old.Dispose(); }
         _checks.Controls.Clear();
+        _checks.RowStyles.Clear();
         _checks.RowCount = 0;
         // Only hosts that can take the add-in become install targets; when none can, each host
         // found is listed as too old, or the host is reported missing.
@@ -351,14 +354,14 @@ internal sealed class SetupForm : Form
             _status.Text = Words.Recheck + "…";
             // The wait runs on a pool thread; BeginInvoke brings the recheck back onto the UI
             // thread after the process exits.
-            Task.Run(() => p.WaitForExit()).ContinueWith(_ => BeginInvoke(new Action(async () => await RefreshChecksAsync())));
+            Task.Run(() => { using (p) p.WaitForExit(); }).ContinueWith(_ => BeginInvoke(new Action(async () => await RefreshChecksAsync())));
         }
         catch (Exception e) { _status.ForeColor = Bad; _status.Text = e.Message; }
     }
 
     static void Open(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); } catch { }
     }
 
     // Opens LICENSE.txt from the installed copy, or a temporary copy of the licence text.
@@ -374,7 +377,7 @@ internal sealed class SetupForm : Form
                 path = Path.Combine(Path.GetTempPath(), "Pip-LICENSE.txt");
                 File.WriteAllText(path, Setup.LicenceText(), new System.Text.UTF8Encoding(false));
             }
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception e) { _status.ForeColor = Bad; _status.Text = e.Message; }
     }

@@ -37,9 +37,9 @@ static class Words
     };
 
     // Arabic, Hebrew, Persian, Urdu read from the right, and a window
-    // says so by how its words and their signs face.
+    // in their words says so by how its words and their signs face.
     public static bool RightToLeft =>
-        Regex.IsMatch(Culture, "^(ar|he|fa|ur)(-|$)",
+        Regex.IsMatch(Chosen, "^(ar|he|fa|ur)(-|$)",
             RegexOptions.IgnoreCase);
 
     // Every language file that was written, by what it is called.
