@@ -486,7 +486,7 @@ namespace Haulage
                     Vector3 normal;
                     switch (closestSide)
                     {
-                        // The normals point in toward the box; Reflect only uses the axis, so the
+                        // The normals point out of the box; Reflect only uses the axis, so the
                         // sign matters only for the 0.5 nudge below.
                         case 0: normal = new Vector3(-1, 0, 0); break;
                         case 1: normal = new Vector3(1, 0, 0); break;
