@@ -15,7 +15,7 @@ using Pelmezo.Common.Utilities;
 using Pip;
 using Xunit;
 
-/// <summary>The add-in (002) as the CAD host drives it: created with the drawing, loaded, its commands run, unloaded.</summary>
+/// <summary>The add-in as the CAD host drives it: created with the drawing, loaded, its commands run, unloaded.</summary>
 public sealed class AddinTests : IDisposable
 {
     static readonly string LocalData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);

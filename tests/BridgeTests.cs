@@ -9,7 +9,7 @@ using Pelmezo.Scheduler.API;
 using Pelmezo.Scheduler.Engine;
 using Xunit;
 
-/// <summary>The bridge (004) started with Program.Run, as the scheduler process starts it.</summary>
+/// <summary>The bridge started with Program.Run, as the scheduler process starts it.</summary>
 public sealed class BridgeTests : IDisposable
 {
     readonly CancellationTokenSource _stop = new();

@@ -19,7 +19,7 @@ public sealed class Host : IDisposable
         var home = Paths.Temp();
         Directory.CreateDirectory(Path.Combine(home, ".local", "share", "iPIP"));
         File.WriteAllText(Path.Combine(home, ".local", "share", "iPIP", "window-open"), "0");
-        _host = Programs.Start(Path.Combine(Paths.Bin, "Pelmezo.CAD.exe"), [Paths.Built("002_App")],
+        _host = Programs.Start(Path.Combine(Paths.Bin, "Pelmezo.CAD.exe"), [Paths.Built("App")],
             new Dictionary<string, string> { ["HOME"] = home, ["PIP_DRAWING_PIPE"] = Pipe, ["GetText370"] = Skills });
     }
 

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using PipSetup;
 using Xunit;
 
-/// <summary>The installer (003): Pip-Setup.exe quiet under Mono, and windowed through its Program.</summary>
+/// <summary>The installer: Pip-Setup.exe quiet under Mono, and windowed through its Program.</summary>
 public sealed class SetupTests : IDisposable
 {
     static readonly string Exe = Path.Combine(Paths.Bin, "Pip-Setup.exe");

@@ -16,7 +16,7 @@ using Pip.Util;
 using Pip.View;
 using Xunit;
 
-/// <summary>The Pip view (001): the mascot window and its menu, drag and chat window, shown as the add-in shows it.</summary>
+/// <summary>The Pip view: the mascot window and its menu, drag and chat window, shown as the add-in shows it.</summary>
 public sealed class ViewTests : IDisposable
 {
     static readonly string LocationFile = Path.Combine(Logger.Folder, "bg");
