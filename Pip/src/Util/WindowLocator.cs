@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -64,22 +63,5 @@ internal static class WindowLocator
 		}
 
 		public IntPtr Handle { get; }
-	}
-}
-internal static class Logger
-{
-	public static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Messages.bu());
-
-	public static void AppendLog(string message)
-	{
-		// Logging failures are swallowed so diagnostics never break the caller.
-		try
-		{
-			Directory.CreateDirectory(Folder);
-			File.AppendAllText(Path.Combine(Folder, Messages.bt()), $"{DateTime.Now.ToString(Messages.bU())}{Messages.bs()}{message}{Environment.NewLine}");
-		}
-		catch
-		{
-		}
 	}
 }
