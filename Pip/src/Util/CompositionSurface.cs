@@ -42,7 +42,7 @@ internal sealed class CompositionSurface : IDisposable
     /// <summary>
     /// Binds a DirectComposition desktop device to the window: a target for it and a root visual set on the target.
     /// </summary>
-    public static unsafe CompositionSurface fs(IntPtr hwnd)
+    public static unsafe CompositionSurface Create(IntPtr hwnd)
     {
         ThrowIfFailed(CreateDevice(0, IidDesktopDevice, out var device), "DCompositionCreateDevice2");
         var methods = *(nint**)device;
@@ -55,7 +55,7 @@ internal sealed class CompositionSurface : IDisposable
     }
 
     /// <summary>Commits the changes made to the visual tree (IDCompositionDevice2::Commit, slot 3).</summary>
-    public unsafe void fs() => ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, int>)(*(nint**)_device)[3])(_device), "Commit");
+    public unsafe void Commit() => ThrowIfFailed(((delegate* unmanaged[Stdcall]<nint, int>)(*(nint**)_device)[3])(_device), "Commit");
 
     static void ThrowIfFailed(int hr, string operation)
     {

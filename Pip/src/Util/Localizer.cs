@@ -22,26 +22,26 @@ internal static class Localizer
 	{
 		// Starts from a copy of the English defaults so keys missing from a culture file keep
 		// English text.
-		Dictionary<string, string> dictionary = new Dictionary<string, string>(English);
+		Dictionary<string, string> strings = new Dictionary<string, string>(English);
 		string name = System.Globalization.CultureInfo.CurrentUICulture.Name;
 		try
 		{
-			string text = FindCultureFile(Path.Combine(folder, Messages.U(), Messages.bv()), name);
+			string cultureFile = FindCultureFile(Path.Combine(folder, Messages.U(), Messages.bv()), name);
 			// A bundled culture file takes precedence; the saved choice is used only when none
 			// matches.
-			if (text != null)
+			if (cultureFile != null)
 			{
-				using JsonDocument bundled = JsonDocument.Parse(File.ReadAllText(text));
-				ApplyDocument(dictionary, bundled.RootElement);
+				using JsonDocument bundled = JsonDocument.Parse(File.ReadAllText(cultureFile));
+				ApplyDocument(strings, bundled.RootElement);
 			}
 			else if (File.Exists(KeptFile))
 			{
-				using JsonDocument jsonDocument = JsonDocument.Parse(File.ReadAllText(KeptFile));
+				using JsonDocument saved = JsonDocument.Parse(File.ReadAllText(KeptFile));
 				// The saved strings apply only if the saved culture equals the current UI culture,
 				// ignoring case.
-				if (jsonDocument.RootElement.TryGetProperty(Messages.ao(), out var value) && string.Equals(value.GetString(), name, StringComparison.OrdinalIgnoreCase) && jsonDocument.RootElement.TryGetProperty(Messages.aO(), out var value2))
+				if (saved.RootElement.TryGetProperty(Messages.ao(), out var culture) && string.Equals(culture.GetString(), name, StringComparison.OrdinalIgnoreCase) && saved.RootElement.TryGetProperty(Messages.aO(), out var savedStrings))
 				{
-					ApplyStrings(dictionary, value2);
+					ApplyStrings(strings, savedStrings);
 				}
 			}
 		}
@@ -49,7 +49,7 @@ internal static class Localizer
 		{
 			Logger.AppendLog(Messages.bW() + ex.Message);
 		}
-		return dictionary;
+		return strings;
 	}
 
 	public static void SaveCulture(string culture, JsonElement strings)
@@ -71,18 +71,18 @@ internal static class Localizer
 		{
 			return null;
 		}
-		List<string> list = Directory.GetFiles(folder, Messages.bw()).Select(Path.GetFileNameWithoutExtension).Where((string file) => file != null && file != Messages.ct())
+		List<string> names = Directory.GetFiles(folder, Messages.bw()).Select(Path.GetFileNameWithoutExtension).Where((string file) => file != null && file != Messages.ct())
 			.ToList();
 		// Certain culture prefixes map to fixed file names; otherwise an exact match is tried,
 		// then the language part, e.g. "de-AT" falls back to "de".
-		string text = culture.ToLowerInvariant();
-		string text2 = ((!text.StartsWith(Messages.bX()) && !text.StartsWith(Messages.bx()) && !text.StartsWith(Messages.bY()) && !text.StartsWith(Messages.by())) ? (text.StartsWith(Messages.bZ()) ? Messages.bz() : (list.FirstOrDefault((string file) => file.Equals(culture, StringComparison.OrdinalIgnoreCase)) ?? list.FirstOrDefault((string file) => file.Equals(text.Split('-')[0], StringComparison.OrdinalIgnoreCase)))) : Messages.CA());
+		string lower = culture.ToLowerInvariant();
+		string chosen = ((!lower.StartsWith(Messages.bX()) && !lower.StartsWith(Messages.bx()) && !lower.StartsWith(Messages.bY()) && !lower.StartsWith(Messages.by())) ? (lower.StartsWith(Messages.bZ()) ? Messages.bz() : (names.FirstOrDefault((string file) => file.Equals(culture, StringComparison.OrdinalIgnoreCase)) ?? names.FirstOrDefault((string file) => file.Equals(lower.Split('-')[0], StringComparison.OrdinalIgnoreCase)))) : Messages.CA());
 		// The chosen name must be an existing file, so fixed mappings without a file yield null.
-		if (text2 == null || !list.Contains(text2))
+		if (chosen == null || !names.Contains(chosen))
 		{
 			return null;
 		}
-		return Path.Combine(folder, text2 + Messages.Ca());
+		return Path.Combine(folder, chosen + Messages.Ca());
 	}
 
 	private static void ApplyDocument(Dictionary<string, string> strings, JsonElement root)

@@ -40,8 +40,8 @@ namespace Pip.Util {
         public event EventHandler? Clicked;
         public event EventHandler? HideRequested;                          // the context menu's Hide; closing is the parent's job
 
-        public PipWindow(string f, IWin32Window o, PipServer s) {
-            _folder = f; _owner = o; _server = s;
+        public PipWindow(string folder, IWin32Window owner, PipServer server) {
+            _folder = folder; _owner = owner; _server = server;
             _scale = this.Dpi() / 96f;
             Text = V();
             FormBorderStyle = FormBorderStyle.None;
@@ -52,32 +52,32 @@ namespace Pip.Util {
             Location = LoadLocation();
 
             Cursor = Cursors.Hand;
-            var text = Localizer.LoadStrings(f);
-            _menu.Items.Add(text[By()], null, (_, _) => A(By(), () => Clicked?.Invoke(this, EventArgs.Empty)));
-            _menu.Items.Add(text[BZ()], null, (_, _) => A(BZ(), () => { Location = PlacedCorner(); SaveLocation(); }));
-            _menu.Items.Add(text[Bz()], null, (_, _) => A(Bz(), () => _controller?.CoreWebView2?.OpenDevToolsWindow()));
+            var text = Localizer.LoadStrings(folder);
+            _menu.Items.Add(text[By()], null, (_, _) => RunMenuAction(By(), () => Clicked?.Invoke(this, EventArgs.Empty)));
+            _menu.Items.Add(text[BZ()], null, (_, _) => RunMenuAction(BZ(), () => { Location = PlacedCorner(); SaveLocation(); }));
+            _menu.Items.Add(text[Bz()], null, (_, _) => RunMenuAction(Bz(), () => _controller?.CoreWebView2?.OpenDevToolsWindow()));
             _menu.Items.Add(new ToolStripSeparator());
-            _menu.Items.Add(text[bA()], null, (_, _) => A(bA(), () => HideRequested?.Invoke(this, EventArgs.Empty)));
+            _menu.Items.Add(text[bA()], null, (_, _) => RunMenuAction(bA(), () => HideRequested?.Invoke(this, EventArgs.Empty)));
         }
 
         /// <summary>
         /// Each menu action is logged before it runs, and any exception it throws is logged and
         /// swallowed, so a failing action never reaches the menu's event loop.
         /// </summary>
-        static void A(string p, Action run) {
-            Logger.AppendLog(ba() + p);
+        static void RunMenuAction(string key, Action run) {
+            Logger.AppendLog(ba() + key);
             try { run(); }
-            catch (Exception ex) { Logger.AppendLog($"{bB()}{p}{bb()}{ex}"); }
+            catch (Exception ex) { Logger.AppendLog($"{bB()}{key}{bb()}{ex}"); }
         }
 
         /// Reapplied after a locale swap; same order, skipping empty or missing entries.
-        public void ApplyMenuLabels(IReadOnlyDictionary<string, string> d) {
+        public void ApplyMenuLabels(IReadOnlyDictionary<string, string> labels) {
             // The index follows item order in the menu, so the separator at position 3 pairs with
             // al(); ApplyMenuLabels only changes the text of items that match a non-empty key.
             var keys = new[] { By(), BZ(), Bz(), al(), bA() };
             for (int i = 0; i < keys.Length && i < _menu.Items.Count; i++)
-                if (keys[i].Length > 0 && d.TryGetValue(keys[i], out var s) && !string.IsNullOrWhiteSpace(s))
-                    _menu.Items[i].Text = s;
+                if (keys[i].Length > 0 && labels.TryGetValue(keys[i], out var label) && !string.IsNullOrWhiteSpace(label))
+                    _menu.Items[i].Text = label;
         }
 
         protected override bool ShowWithoutActivation => true;             // click never takes focus
@@ -104,7 +104,7 @@ namespace Pip.Util {
         async Task InitializeWebViewAsync() {
             // The DirectComposition target must be bound to the handle before the controller's
             // RootVisualTarget is set below.
-            _composition = CompositionSurface.fs(Handle);                   // Handle must exist before DirectComposition can be bound to it
+            _composition = CompositionSurface.Create(Handle);                   // Handle must exist before DirectComposition can be bound to it
             var env = await WebViewHelper.GetEnvironment(_folder, true);
             if (IsDisposed) return;
             // On a general failure the shared environment is abandoned and a private one is tried
@@ -123,7 +123,7 @@ namespace Pip.Util {
             _controller.Bounds = new(Point.Empty, ClientSize);
             _controller.RootVisualTarget = _composition.RootVisual;
             _controller.IsVisible = true;
-            _composition.fs();
+            _composition.Commit();
             var core = _controller.CoreWebView2;
             WebViewHelper.ConfigureWebView(core, _folder, _server);
             core.WebMessageReceived += OnWebMessage;

@@ -60,7 +60,7 @@ internal static class WebViewHelper
         // creation stays failed for later callers too.
         return visual
             ? (_visual   ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, "pip-webview2-visual"),   null))
-            : (_windowed ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, "pip-webview2-windowed"), createOptions()));
+            : (_windowed ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, "pip-webview2-windowed"), CreateOptions()));
     }
 
     /// <summary>
@@ -71,16 +71,16 @@ internal static class WebViewHelper
     {
         // Example: windowed mode in process 4120 gives "pip-webview2-windowed-4120", the suffix
         // that the startup sweep parses.
-        var s = $"{(visual ? "pip-webview2-visual" : "pip-webview2-windowed")}-{Environment.ProcessId}";
-        Logger.AppendLog("WebView2 per-process environment: " + s);
+        var name = $"{(visual ? "pip-webview2-visual" : "pip-webview2-windowed")}-{Environment.ProcessId}";
+        Logger.AppendLog("WebView2 per-process environment: " + name);
 
         return visual
-            ? (_visualOwn   ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, s), null))
-            : (_windowedOwn ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, s), createOptions()));
+            ? (_visualOwn   ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, name), null))
+            : (_windowedOwn ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Logger.Folder, name), CreateOptions()));
     }
 
     // Chromium flags passed to windowed environments.
-    static CoreWebView2EnvironmentOptions createOptions()
+    static CoreWebView2EnvironmentOptions CreateOptions()
     {
         // Only windowed environments get these options; visual environments are created with null
         // options.
@@ -120,7 +120,7 @@ internal static class WebViewHelper
                 {
                     // GetProcessById throws ArgumentException when no process has that id, so
                     // reaching the next line means the owner may still be alive.
-                    using var id = Process.GetProcessById(pid);
+                    using var owner = Process.GetProcessById(pid);
                     continue; // process exists — leave it alone
                 }
                 catch (ArgumentException) { /* process dead, sweep below */ }

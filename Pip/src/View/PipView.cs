@@ -20,8 +20,7 @@ public static class PipView
 	/// </summary>
 	public static bool IsVisible(IDisposable pip)
 	{
-		PipCompanion pipCompanion = pip as PipCompanion;
-		return pipCompanion != null && pipCompanion.Visible;
+		return pip is PipCompanion pipCompanion && pipCompanion.Visible;
 	}
 
 	/// <summary>
@@ -174,9 +173,9 @@ internal sealed class PipCompanion : IDisposable
 				_mascot.Dispose();
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			Logger.AppendLog(Messages.bo() + ex2.Message);
+			Logger.AppendLog(Messages.bo() + ex.Message);
 		}
 	}
 }
