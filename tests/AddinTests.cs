@@ -123,10 +123,10 @@ public sealed class AddinTests : IDisposable
     public void Unload_stops_the_pack_check_and_the_endpoint_and_clears_the_hooks()
     {
         var addin = Load();
-        var packs = Private.Get(addin, "_pro")!;
+        var packs = Private.Get(addin, "_packHost")!;
         _ui.Do(addin.Unload);
         _addin = null;
-        Assert.Null(Private.Get(addin, "_pro"));
+        Assert.Null(Private.Get(addin, "_packHost"));
         Assert.Null(Private.Get(packs, "_timer"));
         Assert.Null(Pelmezo.Addin.PipLauncher.About);
         Assert.Null(Pelmezo.Addin.PipLauncher.StartServer);

@@ -20,9 +20,9 @@ internal sealed class LayerService {
   /// Only direct children match: a layer's parent is its name up to the last backslash, compared
   /// case-insensitively, so "A\B\C" is listed under "A\B" and not under "A".
   /// </summary>
-  List<string> Names(string parent) => Layers().Select(static l => l.Name).Where(n => Split(n).Equals(parent, StringComparison.OrdinalIgnoreCase)).ToList();
+  List<string> Names(string parent) => Layers().Select(static l => l.Name).Where(n => ParentOf(n).Equals(parent, StringComparison.OrdinalIgnoreCase)).ToList();
 
-  static string Split(string name) { var i = name.LastIndexOf('\\'); return i < 0 ? "" : name[..i]; }
+  static string ParentOf(string name) { var i = name.LastIndexOf('\\'); return i < 0 ? "" : name[..i]; }
   /// <summary>
   /// Strips the parent and its separator, e.g. "A\B" under "A" gives "B"; for the root parent
   /// nothing is stripped.
@@ -100,42 +100,42 @@ internal sealed class LayerService {
     var layers = Layers();
     // ToDictionary throws if two live layers have names that differ only in case.
     var byName = layers.ToDictionary(static l => l.Name, StringComparer.OrdinalIgnoreCase);
-    var tog    = new List<Pelmezo.Graphics.Primaries.Layer>();
+    var toggle = new List<Pelmezo.Graphics.Primaries.Layer>();
     var pfx    = new List<string>();
     foreach (var n in names) {
       var key = Pelmezo.Graphics.Collections.Layers.FixLayerNameSpaces(n);
       if (byName.TryGetValue(key, out var hit)) {
-        tog.Add(hit);
+        toggle.Add(hit);
         if (withChildren)
-          tog.AddRange(layers.Where(l => l.Name.StartsWith(hit.Name + "\\", StringComparison.OrdinalIgnoreCase)));
+          toggle.AddRange(layers.Where(l => l.Name.StartsWith(hit.Name + "\\", StringComparison.OrdinalIgnoreCase)));
       }
       else pfx.Add(n + StringTable.GetText229());
     }
     var outcome = new List<object>();
     // Distinct drops a layer listed both by name and as a child of another listed layer, so it is
     // toggled once.
-    foreach (var l in tog.Distinct()) {
-      var scrap = Scrap(l);
-      var saw   = l.Visible;
-      var load0 = Loaded(l);
+    foreach (var l in toggle.Distinct()) {
+      var figures = FigureCount(l);
+      var was = l.Visible;
+      var wasLoaded = Loaded(l);
       var loaded = false;
       string? why = null;
       // Loading is done only when turning on; a layer that is loaded but has zero figures, or that
       // could not be counted (-1 is not 0), is reloaded only in the first case.
-      if (on && load && (!load0 || scrap == 0))
+      if (on && load && (!wasLoaded || figures == 0))
         try { _app.LoadLayer(l.Name, true); loaded = true; }
         catch (Exception e) { why = e.Message; }
       try { l.Visible = on; _app.OnLayerVisibleChanged(l.Name, on, false); }
       catch (Exception e) { pfx.Add(l.Name + StringTable.GetText153() + e.Message); }
-      outcome.Add(new { layer = l.Name, from = saw, to = l.Visible, wasLoaded = load0, loaded = loaded, isLoaded = Loaded(l),
-                        entitiesBefore = scrap, entitiesAfter = Scrap(l), loadError = why });
+      outcome.Add(new { layer = l.Name, from = was, to = l.Visible, wasLoaded, loaded, isLoaded = Loaded(l),
+                        entitiesBefore = figures, entitiesAfter = FigureCount(l), loadError = why });
     }
     if (outcome.Count > 0) Refresh();
     return new { on, load, withChildren, toggled = outcome, pfx };
   }
 
   // The number of figures on the layer that are not deleted, or -1 when they can not be counted.
-  static int Scrap(Pelmezo.Graphics.Primaries.Layer l) {
+  static int FigureCount(Pelmezo.Graphics.Primaries.Layer l) {
     try {
       var count = 0;
       // Null and deleted figures are skipped; any failure while going through the entities makes
@@ -164,9 +164,9 @@ internal sealed class LayerService {
       var name = l.Name;
       // An unloaded layer may hold figures that cannot be counted, so it is refused.
       if (!l.IsLoaded) { fail.Add(name + StringTable.GetText230()); continue; }
-      var scrap = 0;
-      foreach (Figure f in l.Entities) if (f != null && !f.Deleted) scrap++;
-      if (scrap > 0) { fail.Add(name + StringTable.GetText231() + scrap + StringTable.GetText232()); continue; }
+      var figures = 0;
+      foreach (Figure f in l.Entities) if (f != null && !f.Deleted) figures++;
+      if (figures > 0) { fail.Add(name + StringTable.GetText231() + figures + StringTable.GetText232()); continue; }
       // Every sublayer at any depth that is not listed blocks the delete; listed sublayers are
       // deleted with it.
       var subgroups = tree.Where(o => o.Name.StartsWith(name + "\\", StringComparison.OrdinalIgnoreCase) && !listed.Contains(o.Name)).Select(static o => o.Name).ToList();

@@ -60,13 +60,13 @@ namespace App.Licensing
 
             if (ProcessLauncher.InPackage)
             {
-                var label = Path.Combine(
+                var diagnosticsRoot = Path.Combine(
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.LocalApplicationData),
                     StringTable.GetText246());
                 // The name carries a local timestamp, so each launch gets its own log file.
                 supervisorLog = Path.Combine(
-                    label,
+                    diagnosticsRoot,
                     StringTable.GetText442()
                     + DateTime.Now.ToString(StringTable.GetText317())
                     + StringTable.GetText318());
@@ -84,8 +84,8 @@ namespace App.Licensing
                 // supervisorLog.
                 var outside = ProcessLauncher.StartProcess(
                     script,
-                    StringTable.GetText319() + label
-                    + StringTable.GetText320() + label
+                    StringTable.GetText319() + diagnosticsRoot
+                    + StringTable.GetText320() + diagnosticsRoot
                     + StringTable.GetText321() + exePath
                     + StringTable.GetText445() + supervisorLog
                     + StringTable.GetText446(),

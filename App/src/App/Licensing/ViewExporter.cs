@@ -258,7 +258,7 @@ internal class ViewExporter
                             name = iname,
                             tag = AttrProp(attr, "Tag")?.ToString() ?? AttrProp(attr, "Name")?.ToString(),
                             desc = AttrProp(attr, "Description")?.ToString() ?? "",
-                            @default = V(AttrProp(attr, "Default")),
+                            @default = PlainValue(AttrProp(attr, "Default")),
                         });
                     }
                 }
@@ -285,7 +285,7 @@ internal class ViewExporter
                         var v = f.AttributeValueGet(iname);
                         // Null values are left out, so a missing key means the attribute is unset
                         // or unreadable.
-                        if (v != null) vals[iname] = V(v);
+                        if (v != null) vals[iname] = PlainValue(v);
                     }
                     catch { }
                 }
@@ -612,7 +612,7 @@ internal class ViewExporter
         string note = null;
         var form = _app.FindForm();
 
-        bool cover = string.Equals(mode, StringTable.GetText76(), StringComparison.OrdinalIgnoreCase);
+        bool offScreen = string.Equals(mode, StringTable.GetText76(), StringComparison.OrdinalIgnoreCase);
         bool preserveWindow = false;
         if (form != null && form.WindowState == FormWindowState.Minimized)
         {
@@ -633,7 +633,7 @@ internal class ViewExporter
 
             // A live screen grab only works for a visible, non-minimised window. A window that was
             // restored just for this capture always takes the off-screen path.
-            if (!cover && !preserveWindow && _app.Visible && form != null)
+            if (!offScreen && !preserveWindow && _app.Visible && form != null)
             {
                 // Bring the main window forward and copy its client area off the screen. If another window covers
                 // it or the read comes back blank, fall through to the SDK's off-screen render.
@@ -743,6 +743,6 @@ internal class ViewExporter
     }
 
     /// <summary>Keeps simple values as they are and turns anything else into its text.</summary>
-    private static object V(object v) =>
+    private static object PlainValue(object v) =>
         v is string or bool or int or long or double or float ? v : v?.ToString();
 }

@@ -81,11 +81,11 @@ internal static class PipLauncher {
     var assembly = here.GetName().Name ?? StringTable.GetText253();
     // The suffix after the localized prefix in this assembly's name picks the matching PIP dll
     // next to it.
-    var pipJobs = assembly.StartsWith(StringTable.GetText253(), StringComparison.Ordinal) ? assembly[StringTable.GetText253().Length..] : "";
-    var pdll = Path.Combine(dir, "PIP." + pipJobs + ".dll");
-    if (!File.Exists(pdll)) throw new FileNotFoundException("The WPF window " + Path.GetFileName(pdll) + " is missing", pdll);
+    var suffix = assembly.StartsWith(StringTable.GetText253(), StringComparison.Ordinal) ? assembly[StringTable.GetText253().Length..] : "";
+    var pipDll = Path.Combine(dir, "PIP." + suffix + ".dll");
+    if (!File.Exists(pipDll)) throw new FileNotFoundException("The WPF window " + Path.GetFileName(pipDll) + " is missing", pipDll);
     // The view type is resolved once and cached; a missing type throws because of the true flag.
-    _view ??= System.Reflection.Assembly.LoadFrom(pdll).GetType("Pip.View.PipView", true)!;
+    _view ??= System.Reflection.Assembly.LoadFrom(pipDll).GetType("Pip.View.PipView", true)!;
     _view.GetProperty("About")?.SetValue(null, (Func<string>)AboutJson);
     _view.GetProperty("StartServer")?.SetValue(null, StartServer);
     // The view's Show must return an IDisposable; the null-forgiving owner is passed on as it is.

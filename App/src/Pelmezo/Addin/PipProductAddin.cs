@@ -19,7 +19,7 @@ namespace Pelmezo.Addin
         /// is assigned through either constructor.
         /// </summary>
         private readonly PelmezoProductAddin _addin = new() { KeepConnected = true };
-        private PackHost _pro;
+        private PackHost _packHost;
         private IWin32Window _owner;
 
         public PipProductAddin()
@@ -79,17 +79,17 @@ namespace Pelmezo.Addin
             }
 
             var (version, build) = PipLauncher.VersionOf(typeof(PipProductAddin).Assembly);
-            // The lambda reads _pro when it is called, not now, so the snapshot reflects the pack
+            // The lambda reads _packHost when it is called, not now, so the snapshot reflects the pack
             // host created at the end of this method, or null before that and after Unload.
             PipLauncher.About = () => new
             {
-                connectedTo = _pro?.IsOn == true ? StringTable.GetText330() : StringTable.GetText484(),
+                connectedTo = _packHost?.IsOn == true ? StringTable.GetText330() : StringTable.GetText484(),
                 product = ProductName,
                 version,
                 build,
                 running,
                 builtFor,
-                server = _pro?.GetSnapshot(),
+                server = _packHost?.GetSnapshot(),
             };
 
             // Assigned before the server start below, so the chat window can start the server even
@@ -114,8 +114,8 @@ namespace Pelmezo.Addin
 
             // Created after _addin.Load so the Application getter it is given returns what that
             // load set up.
-            _pro = new PackHost(() => _addin.Application, _addin.Log);
-            _pro.StartTimer();
+            _packHost = new PackHost(() => _addin.Application, _addin.Log);
+            _packHost.StartTimer();
 
             // The window opens at load unless the saved choice says it was hidden.
             if (PipLauncher.ShowOnLoad)
@@ -140,8 +140,8 @@ namespace Pelmezo.Addin
             {
                 // Disposed before the wrapped add-in unloads, so the timer stops before the
                 // Application it reads goes away.
-                _pro?.Dispose();
-                _pro = null;
+                _packHost?.Dispose();
+                _packHost = null;
                 _addin.Unload();
             }
             catch (Exception ex)
@@ -192,7 +192,7 @@ namespace Pelmezo.Addin
                 System.Windows.Forms.MessageBox.Show(
                     StringTable.GetText267() + PelmezoProductAddin.PluginVersionLabel + StringTable.GetText116() +
                     StringTable.GetText280() + (_addin.IsBridgeConnected ? StringTable.GetText282() : StringTable.GetText281()) + StringTable.GetText116() +
-                    StringTable.GetText283() + (_pro?.Status ?? StringTable.GetText284()) + StringTable.GetText116() +
+                    StringTable.GetText283() + (_packHost?.Status ?? StringTable.GetText284()) + StringTable.GetText116() +
                     StringTable.GetText285() + PipServerLauncher.Describe() + StringTable.GetText116() +
                     StringTable.GetText286(),
                     StringTable.GetText263());

@@ -38,7 +38,7 @@ namespace Pelmezo.Addin
                     // A missing, non-numeric or out-of-range port value falls back to 5180.
                     var port = root.TryGetProperty(StringTable.GetText288(), out var portEl)
                         && portEl.ValueKind == JsonValueKind.Number
-                        && portEl.TryGetInt32(out var port0) ? port0 : 5180;
+                        && portEl.TryGetInt32(out var number) ? number : 5180;
                     return new Install(
                         ResolvePath(ReadString(StringTable.GetText289())),
                         ResolvePath(ReadString(StringTable.GetText290())),
@@ -117,10 +117,10 @@ namespace Pelmezo.Addin
                 if (starting is { } pidNow)
                     return StringTable.GetText297() + pidNow + StringTable.GetText298() + install.Port + StringTable.GetText299();
 
-                var (stop, pid, log) = Launch(install);
+                var (running, pid, log) = Launch(install);
                 // These three fields are written only under LaunchLock, and Starting reads them
                 // under the same lock.
-                _launchedRuns = stop;
+                _launchedRuns = running;
                 _launchedPid = pid;
                 _launchedAt = DateTime.UtcNow;
                 var how = ProcessLauncher.InPackage ? StringTable.GetText300() : StringTable.GetText71();
@@ -170,7 +170,7 @@ namespace Pelmezo.Addin
             return null;
         }
 
-        private static (Func<bool> stop, int pid, string log) Launch(Install install)
+        private static (Func<bool> running, int pid, string log) Launch(Install install)
         {
             var script = Path.Combine(install.ServerDir, StringTable.GetText313());
             if (File.Exists(script) == false) throw new FileNotFoundException(StringTable.GetText314(), script);
