@@ -50,14 +50,14 @@ static class Program {
         string[] pretendVersions = (Arg("/pretend") ?? "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         logFile = Arg("/log");
-        var skel = new Setup();
+        var defaults = new Setup();
         // Options not given keep the values of a default Setup.
         Setup setup = new() {
-            Root = Arg("/root") ?? skel.Root,
-            RegistryBase = Arg("/regroot") ?? skel.RegistryBase,
-            DataDir = Arg("/data") ?? skel.DataDir,
+            Root = Arg("/root") ?? defaults.Root,
+            RegistryBase = Arg("/regroot") ?? defaults.RegistryBase,
+            DataDir = Arg("/data") ?? defaults.DataDir,
             PelmezoFolders = Arg("/pelmezo")?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-            PackageRepository = Arg("/packages") ?? skel.PackageRepository,
+            PackageRepository = Arg("/packages") ?? defaults.PackageRepository,
             Log = Log
         };
         bool uninstall = Flag("/uninstall");
@@ -70,13 +70,13 @@ static class Program {
                     setup.Uninstall();
                     return 0;
                 }
-                using ZipArchive z = Setup.OpenPayload() ?? throw new InvalidDataException("no payload");
-                var found = setup.FindPelmezo(Setup.PayloadPelmezoVersions(z));
+                using ZipArchive payload = Setup.OpenPayload() ?? throw new InvalidDataException("no payload");
+                var found = setup.FindPelmezo(Setup.PayloadPelmezoVersions(payload));
                 // Only installations that already have a build of the add-in are targets.
                 var targets = found.Where(d => d.HasPip).ToList();
                 if (targets.Count == 0)
                     throw new InvalidOperationException("no supported Pelmezo on this PC");
-                setup.Install(z, targets);
+                setup.Install(payload, targets);
                 return 0;
             }
             catch (Exception ex) {

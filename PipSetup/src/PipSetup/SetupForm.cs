@@ -233,7 +233,7 @@ internal sealed class SetupForm : Form
         // Recheck stay disabled.
         if (_payload == null) { _status.Text = Words.NoPayload; _status.ForeColor = Bad; return; }
         var builds = Setup.PayloadPelmezoVersions(_payload);
-        var (deswiks, webview2, claude, signed, codex, codexSigned, git) = await Task.Run(() =>
+        var (installs, webview2, claude, signed, codex, codexSigned, git) = await Task.Run(() =>
         {
             var d = _setup.FindPelmezo(builds);
             var c = Setup.FindClaude();
@@ -241,7 +241,7 @@ internal sealed class SetupForm : Form
             return (d, Setup.HasWebView2(), c, c == null ? (bool?)false : Setup.ClaudeSignedIn(c), x, x == null ? (bool?)false : Setup.CodexSignedIn(x), Setup.FindGit());
         });
         // each pretend name counts as missing, whatever is really there.
-        if (_pretend.Contains("pelmezo")) deswiks = [];
+        if (_pretend.Contains("pelmezo")) installs = [];
         if (_pretend.Contains("webview2")) webview2 = false;
         if (_pretend.Contains("claude")) claude = null;
         // Without Claude there is nothing to sign in to, so the sign-in state is forced to false
@@ -263,11 +263,11 @@ internal sealed class SetupForm : Form
         _checks.RowCount = 0;
         // Only hosts that can take the add-in become install targets; when none can, each host
         // found is listed as too old, or the host is reported missing.
-        _targets = deswiks.Where(d => d.HasPip).ToList();
+        _targets = installs.Where(d => d.HasPip).ToList();
         if (_targets.Count > 0)
             foreach (var d in _targets) AddRow(true, d.PipBuild == d.Version ? Words.PelmezoFound(d.Build, d.Folder) : Words.PelmezoNear(d.Build, d.Folder, d.PipBuild));
-        else if (deswiks.Count > 0)
-            foreach (var d in deswiks) AddRow(false, Words.PelmezoTooOld(d.Build, Setup.OldestBuild(builds)));
+        else if (installs.Count > 0)
+            foreach (var d in installs) AddRow(false, Words.PelmezoTooOld(d.Build, Setup.OldestBuild(builds)));
         else
             AddRow(false, Words.PelmezoMissing);
         AddRow(webview2, webview2 ? Words.WebView2Ok : Words.WebView2Missing,
