@@ -158,7 +158,7 @@ namespace Haulage
         {
             EnsureInitialized();
 
-            var lists = new List<object>
+            var labels = new List<object>
             {
                 new LayerLabel<string, string, string>(
                     EncodedStringTable.GetCachedString27(),
@@ -170,7 +170,7 @@ namespace Haulage
                     layer ?? EncodedStringTable.GetCachedString29())
             };
 
-            return lists;
+            return labels;
         }
     }
 

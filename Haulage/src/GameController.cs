@@ -62,8 +62,7 @@ namespace Haulage
         /// </summary>
         public Vector3 Reflect(Vector3 normal)
         {
-            var dot = Dot(normal);
-            return this - normal * (2 * dot);
+            return this - normal * (2 * Dot(normal));
         }
     }
 
@@ -103,16 +102,16 @@ namespace Haulage
     public class GameController
     {
         private System.Timers.Timer _gameTimer;
-        private readonly StopeCache _stopeService;
+        private readonly StopeCache _stopeCache;
         private readonly CadService _cadService;
         private readonly object _lock = new object();
         private GameState _gameState = new GameState();
 
         public event EventHandler<GameState>? GameStateChanged;
 
-        public GameController(StopeCache stopeService, CadService cadService)
+        public GameController(StopeCache stopeCache, CadService cadService)
         {
-            _stopeService = stopeService;
+            _stopeCache = stopeCache;
             _cadService = cadService;
         }
 
@@ -158,7 +157,7 @@ namespace Haulage
                 };
 
                 // Load stope obstacles
-                _gameState.StopeObstacles = _stopeService.GetStopeBounds().ToList();
+                _gameState.StopeObstacles = _stopeCache.GetStopeBounds().ToList();
 
                 // Start game loop (60 FPS)
                 _gameTimer = new System.Timers.Timer(16.67);
@@ -399,13 +398,12 @@ namespace Haulage
                 ball.Velocity.Y += dy * speed * 0.3;
 
                 // Maintain constant speed
-                var targetSpeed = speed;
                 var magnitude = ball.Velocity.Magnitude;
                 if (magnitude > 0)
                 {
                     // Rescaling keeps |v| equal to BallSpeed, so the extra X/Y push turns the ball
                     // without speeding it up.
-                    ball.Velocity = ball.Velocity * (targetSpeed / magnitude);
+                    ball.Velocity = ball.Velocity * (speed / magnitude);
                 }
 
                 _gameState.LastEvent = EncodedStringTable.GetCachedString55();
@@ -419,11 +417,10 @@ namespace Haulage
                 ball.Velocity.Z = Math.Abs(ball.Velocity.Z);
                 ball.Velocity.X += dx * speed * 0.3;
 
-                var targetSpeed = speed;
                 var magnitude = ball.Velocity.Magnitude;
                 if (magnitude > 0)
                 {
-                    ball.Velocity = ball.Velocity * (targetSpeed / magnitude);
+                    ball.Velocity = ball.Velocity * (speed / magnitude);
                 }
 
                 _gameState.LastEvent = EncodedStringTable.GetCachedString56();
@@ -556,12 +553,9 @@ namespace Haulage
             // Track the ball while it moves toward the computer
             if (ball.Velocity.Z < 0)
             {
-                var targetX = ball.Position.X;
-                var targetY = ball.Position.Y;
-
                 // Smooth movement toward target
-                var dx = targetX - computer.Position.X;
-                var dy = targetY - computer.Position.Y;
+                var dx = ball.Position.X - computer.Position.X;
+                var dy = ball.Position.Y - computer.Position.Y;
 
                 computer.Position.X += Math.Clamp(dx * 0.1, -maxStep, maxStep);
                 computer.Position.Y += Math.Clamp(dy * 0.1, -maxStep, maxStep);

@@ -28,9 +28,9 @@ namespace Haulage
         /// </summary>
         public void SetSchedule(object taskHandler)
         {
-            if (taskHandler is Schedule scheduleFromProcess)
+            if (taskHandler is Schedule schedule)
             {
-                _scheduleQuery = new ScheduleQuery(scheduleFromProcess);
+                _scheduleQuery = new ScheduleQuery(schedule);
                 _isInitialized = true;
             }
         }
@@ -39,7 +39,7 @@ namespace Haulage
         {
             EnsureInitialized();
 
-            var info = new ScheduleSummary
+            return new ScheduleSummary
             {
                 FileName = _scheduleQuery?.FileName ?? string.Empty,
                 DirectoryName = _scheduleQuery?.DirectoryName ?? string.Empty,
@@ -48,8 +48,6 @@ namespace Haulage
                 TotalResources = _scheduleQuery?.Resources?.Length ?? 0,
                 TotalDependencies = _scheduleQuery?.Dependencies?.Count() ?? 0
             };
-
-            return info;
         }
 
         /// <summary>
@@ -176,7 +174,7 @@ namespace Haulage
             try
             {
                 // The MaterialBlockId constructor validates and parses the block ID format
-                var materialBlockId = new MaterialBlockId(blockId);
+                _ = new MaterialBlockId(blockId);
 
                 return new ScheduledBlock
                 {
@@ -209,8 +207,7 @@ namespace Haulage
             try
             {
                 // Try to get a name from custom fields
-                var nameField = task.GetCustomFieldValue("Name")?.ToString();
-                return nameField ?? task.Id;
+                return task.GetCustomFieldValue("Name")?.ToString() ?? task.Id;
             }
             catch
             {
